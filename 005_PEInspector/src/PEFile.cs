@@ -351,10 +351,10 @@ namespace PEInspector
                             }
                             else
                             {
-                                var sect = SectionByRVA(value);
-                                if (sect == null)
+                                var nameSect = SectionByRVA(value);
+                                if (nameSect == null)
                                     continue;
-                                entry.Item3 = sect;
+                                entry.Item3 = nameSect;
                                 entry.Item4 = value;
                             }
                             mods2.Add(entry);
