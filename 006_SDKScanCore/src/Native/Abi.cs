@@ -38,7 +38,7 @@ public abstract class Abi : IDisposable
         KAV_version_t ver;
         // A failed native call turns into an all-zero version rather than an exception.
         // CheckVersion then rejects it unless some supported entry itself has Major 0 and Minor 0.
-        if (KAV_GetVersion(&ver) != KLAV_ERR.OK) {
+        if (KAV_GetVersion(&ver) != KLAV_ERR.KAV_OK) {
             ver = new(0u, 0u, 0u, 0u);
         }
 

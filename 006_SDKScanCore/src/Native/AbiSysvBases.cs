@@ -2,8 +2,7 @@ using SDKScan.Core.SdkTypes;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using static SDKScan.Core.Koda;
-using static SDKScan.Core.Native.SdkImport;
+using SDKScan.Core.Native.SdkImport;
 
 namespace SDKScan.Core.Native
 {

@@ -1,4 +1,4 @@
-using static SDKScan.Core.SdkTypes;
+using SDKScan.Core.SdkTypes;
 using static SDKScan.Core.Tree.ScanNode;
 namespace SDKScan.Core.Scan{
 using SdkTypes = SDKScan.Core.SdkTypes;
@@ -38,6 +38,14 @@ public class RunningScan : SdkRunningScan
     }
     public override unsafe kav_context *Ctx
     {get{ return ScanCtx; }}
+    public override unsafe void Initialize()
+    {
+        kav_context* ctx = null;
+        var er = Scanner.CreateContext(&ctx);
+        if(er != KLAV_ERR.KAV_OK)
+            throw new Exception("Unable to create scan context: "+ er.ToString("x"));
+        ScanCtx = ctx;
+    }
     /// <summary>
     /// True for levels at or above the scanner threshold. Callers test it first so message strings
     /// are built only when they will be logged.

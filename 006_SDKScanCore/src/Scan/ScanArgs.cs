@@ -1,4 +1,4 @@
-using static SDKScan.Core.SdkTypes;
+using SDKScan.Core.SdkTypes;
 namespace SDKScan.Core.Scan{
 using SdkTypes = SDKScan.Core.SdkTypes;
 /// <summary>

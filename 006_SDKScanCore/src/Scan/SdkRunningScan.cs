@@ -1,6 +1,6 @@
 namespace SDKScan.Core.Scan {
 using SdkTypes = SDKScan.Core.SdkTypes;
-using static SDKScan.Core.SdkTypes;
+using SDKScan.Core.SdkTypes;
 using SDKScan.Core.Tree;
 
 /// <summary>
