@@ -31,9 +31,7 @@ public class PEInspectorTests
         Assert.Equal(expected.PEHeader.Magic == PEMagic.PE32Plus, pe.Is64);
         Assert.Equal((ushort)expected.CoffHeader.Machine, (ushort)pe.Machine);
         Assert.Equal(expected.SectionHeaders.Select(x => (x.Name, (uint)x.SizeOfRawData)), pe.Sections.Select(x => (x.Name, x.SizeOfRawData)));
-        Assert.Equal(expected.PEHeader.ImportTableDirectory.Size > 0, pe.DllImports.Count > 0);
-        if (pe.DllImports.Count > 0)
-            Assert.Contains(pe.DllImports, x => x.Name.Equals("mscoree.dll", StringComparison.OrdinalIgnoreCase) && x.Functions.Any(f => f.Name == "_CorDllMain"));
+        Assert.Empty(pe.DllImports); // a ReadyToRun image imports nothing
         Assert.Equal(Version.Parse(FileVersionInfo.GetVersionInfo(RuntimeDll).FileVersion!), VersionOf(pe).FileVersion);
 
         var sig = pe.Sig;
@@ -41,6 +39,18 @@ public class PEInspectorTests
         Assert.True(sig.IsValid);
         Assert.Contains("CN=", sig.SubjectDN.ToString());
         Assert.Contains("CN=", sig.IssuerDN.ToString());
+    }
+
+    [Fact]
+    public void SignedIlOnlyDllImportsTheRuntimeLoader()
+    {
+        var path = Path.Combine(AppContext.BaseDirectory, "Microsoft.TestPlatform.CoreUtilities.dll");
+        using var pe = Assert.IsType<PEFile>(Load(File.ReadAllBytes(path)));
+        Assert.False(pe.Is64);
+        var import = Assert.Single(pe.DllImports);
+        Assert.Equal("mscoree.dll", import.Name, ignoreCase: true);
+        Assert.Equal("_CorDllMain", Assert.Single(import.Functions).Name);
+        Assert.True(pe.Sig.IsValid);
     }
 
     [Fact]

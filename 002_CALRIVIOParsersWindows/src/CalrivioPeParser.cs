@@ -60,7 +60,7 @@ namespace CALRIVIO.Parsers.Windows
             if (pe.Sig?.Cert != null)
                 return new KPECert(pe.Sig.IsValid, pe.Sig.Version, pe.Sig.NotBefore, pe.Sig.NotAfter, pe.Sig.SerialNumber,
                     ConvertHash(GetSha1(pe.Sig.GetEncoded())),
-                    pe.Sig.SubjectDN?.ToString(),pe.Sig.SubjectDN?.ToString());
+                    pe.Sig.SubjectDN?.ToString(),pe.Sig.IssuerDN?.ToString());
             return null;
         }
 
