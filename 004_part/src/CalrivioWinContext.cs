@@ -1,3 +1,4 @@
+using CALRIVIO.Parsers.Context;
 using CALRIVIO.Parsers.Windows.Context;
 
 public class CalrivioWinContext : CalrivioContext
