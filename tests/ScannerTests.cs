@@ -60,10 +60,35 @@ public class ScannerTests
     }
 
     [Fact]
-    public void BasesFolderWithoutMftIsRefused()
+    public void MissingOrMalformedBasesAreRefused()
     {
-        using var scanner = Engine.Scanner(Engine.TempDir());
-        Assert.ThrowsAny<Exception>(() => scanner.ReloadBases());
+        using (var scanner = Engine.Scanner(Engine.TempDir()))
+            Assert.ThrowsAny<Exception>(() => scanner.ReloadBases());
+
+        var dir = Engine.TempDir();
+        File.WriteAllText(Path.Combine(dir, "kavbase-kdb.mft"), "packer UPX 555\n");
+        using (var scanner = Engine.Scanner(dir))
+        {
+            Assert.ThrowsAny<Exception>(() => scanner.ReloadBases());
+            Assert.False(scanner.IsLoaded);
+        }
+    }
+
+    [Fact]
+    public void TempIoMovesToFileOnlyPastTheLimitAndKeepsItsBytes()
+    {
+        using var cio = new CachedIO.CachedIOManager(16);
+        var stream = cio.CreateTempIo();
+        stream.Write(new byte[10]);
+        var mem = stream.GetType().GetProperty("InMemory")!;
+        Assert.True((bool)mem.GetValue(stream)!);
+        var bytes = Enumerable.Range(0, 100).Select(x => (byte)x).ToArray();
+        stream.Write(bytes);
+        Assert.False((bool)mem.GetValue(stream)!);
+        stream.Position = 10;
+        var back = new byte[100];
+        stream.ReadExactly(back);
+        Assert.Equal(bytes, back);
     }
 
     [Fact]
