@@ -5,12 +5,10 @@ namespace SDKScan.Core;
 /// <summary>The engine's temporary IO: an IO ops table over streams that the factory makes.</summary>
 internal sealed class TempIoObjectManager : IDisposable
 {
-    private readonly SdkScanner Scanner;
     private readonly StreamIo Io;
 
     public TempIoObjectManager(SdkScanner scanner, Func<Stream> factory)
     {
-        Scanner = scanner;
         Io = new StreamIo(scanner.Abi, null, factory);
     }
 

@@ -75,12 +75,8 @@ namespace PEInspector.Structs
         public readonly RESOURCE_DIRECTORY_TABLE Header;
         public readonly List<ResourceDirEntry> Entries = new();
 
-        public ResourceDir(PEFile pe, long rootOffset, long dirOffset, uint size, RESOURCE_DIRECTORY_TABLE header)
-            : this(pe, rootOffset, dirOffset, size, header, 0)
-        {
-        }
-
-        private ResourceDir(PEFile pe, long rootOffset, long dirOffset, uint size, RESOURCE_DIRECTORY_TABLE header, int level)
+        /// <summary>level: 0 for the root (resource types), deeper for names and languages.</summary>
+        public ResourceDir(PEFile pe, long rootOffset, long dirOffset, uint size, RESOURCE_DIRECTORY_TABLE header, int level = 0)
         {
             PE = pe;
             RootOffset = rootOffset;
