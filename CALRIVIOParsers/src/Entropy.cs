@@ -18,9 +18,7 @@ namespace CALRIVIO.Parsers.Utility
             for (long pos = offset; pos < s.Length; pos += step)
             {
                 s.Seek(pos, SeekOrigin.Begin);
-                int total = 0, n;
-                while (total < window && (n = s.Read(buffer, total, (int)(window - total))) > 0)
-                    total += n;
+                int total = s.ReadAtLeast(buffer, buffer.Length, false);
                 yield return (pos, Shannon(buffer.AsSpan(0, total)));
             }
         }

@@ -70,10 +70,7 @@ namespace CALRIVIO.Parsers.Context
             {
                 Input.Position = 0;
                 var header = new byte[size];
-                int total = 0, n;
-                while (total < size && (n = Input.Read(header, total, size - total)) > 0)
-                    total += n;
-                Array.Resize(ref header, total);
+                Array.Resize(ref header, Input.ReadAtLeast(header, size, false));
                 return header;
             }
             finally

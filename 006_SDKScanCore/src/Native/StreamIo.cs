@@ -54,10 +54,7 @@ internal sealed unsafe class StreamIo : IDisposable
         nint p = (nint)buf;
         var err = Guard(() =>
         {
-            var span = new Span<byte>((void*)p, (int)size);
-            int n;
-            while (total < span.Length && (n = Current.Read(span[total..])) > 0)
-                total += n;
+            total = Current.ReadAtLeast(new Span<byte>((void*)p, (int)size), (int)size, false);
         });
         if (pread != null)
             *pread = (uint)total;
