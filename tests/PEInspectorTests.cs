@@ -39,6 +39,10 @@ public class PEInspectorTests
         Assert.True(sig.IsValid);
         Assert.Contains("CN=", sig.SubjectDN.ToString());
         Assert.Contains("CN=", sig.IssuerDN.ToString());
+
+        // the signature lists the root certificate before the signer's
+        using var rootFirst = (PEFile)Load(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "xunit.core.dll")));
+        Assert.Contains("CN=xUnit.net", rootFirst.Sig.SubjectDN.ToString());
     }
 
     [Fact]
@@ -70,12 +74,13 @@ public class PEInspectorTests
     [Fact]
     public void BuiltDllGivesExportsAndVersionStrings()
     {
-        var bytes = TestPe.Dll([("Alpha", 0x1100), ("Beta", 0x1180)], ("040904b0", [("CompanyName", "Test Company"), ("ProductName", "Test Product")]));
+        var bytes = TestPe.Dll([("Alpha", 0x1100), ("Beta", 0x1180), ("Gamma", 0)], ("040904b0", [("CompanyName", "Test Company"), ("ProductName", "Test Product")]));
         using var pe = Assert.IsType<PEFile>(Load(bytes));
 
         Assert.False(pe.Is64);
         Assert.Equal(MachineType.I386, pe.Machine);
-        Assert.Equal([("Alpha", (ushort)1, 0x1100u), ("Beta", (ushort)2, 0x1180u)], pe.DllExports.Select(x => (x.Name, x.Ordinal, x.Address)));
+        Assert.Equal([("Alpha", (ushort)1, 0x1100u), ("Beta", (ushort)2, 0x1180u)], pe.DllExports.Take(2).Select(x => (x.Name, x.Ordinal, x.Address)));
+        Assert.Equal([null, null, "other.Gamma"], pe.DllExports.Select(x => x.Forwarder));
         var version = VersionOf(pe);
         Assert.Equal(new Version(1, 2, 3, 4), version.FileVersion);
         Assert.Equal(FileType.VFT_DLL, version.FileType);
@@ -93,6 +98,8 @@ public class PEInspectorTests
         var file = Load(mz);
         Assert.IsType<MZFile>(file);
         Assert.True(file.LoadSuccess);
+        mz[0x3D] = 0x10; // new header offset 0x1080, past the end
+        Assert.IsType<MZFile>(Load(mz));
 
         Assert.Throws<Exception>(() => Load([]));
         Assert.Null(Load([(byte)'M', (byte)'Z', 0, 0]));

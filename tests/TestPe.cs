@@ -41,7 +41,7 @@ public static class TestPe
         w.Write(size); w.Write(va); w.Write(size); w.Write(ptr); w.Write(0); w.Write(0); w.Write(0); w.Write(flags);
     }
 
-    // export directory at RVA 0x1000, ordinal base 1, names in the given order
+    // export directory at RVA 0x1000, ordinal base 1, names in the given order; an RVA of 0 forwards to "other.NAME"
     static int WriteExports(byte[] text, (string name, uint rva)[] exports)
     {
         var w = new BinaryWriter(new MemoryStream(text));
@@ -52,10 +52,12 @@ public static class TestPe
         str.Write(Encoding.ASCII.GetBytes("test.dll\0"));
         for (int i = 0; i < n; i++)
         {
-            w.Seek((int)(funcs - 0x1000 + 4 * i), SeekOrigin.Begin); w.Write(exports[i].rva);
             w.Seek((int)(names - 0x1000 + 4 * i), SeekOrigin.Begin); w.Write((uint)(strings + str.Length));
             w.Seek((int)(ords - 0x1000 + 2 * i), SeekOrigin.Begin); w.Write((ushort)i);
             str.Write(Encoding.ASCII.GetBytes(exports[i].name + "\0"));
+            var rva = exports[i].rva != 0 ? exports[i].rva : strings + (uint)str.Length;
+            if (exports[i].rva == 0) str.Write(Encoding.ASCII.GetBytes("other." + exports[i].name + "\0"));
+            w.Seek((int)(funcs - 0x1000 + 4 * i), SeekOrigin.Begin); w.Write(rva);
         }
         w.Seek((int)(strings - 0x1000), SeekOrigin.Begin); w.Write(str.ToArray());
         return (int)(strings - 0x1000 + str.Length);

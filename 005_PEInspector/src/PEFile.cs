@@ -226,7 +226,7 @@ namespace PEInspector
                             long offset = RVAToFileOffset(rva);
                             if (offset >= 0)
                             {
-                                string forwarderString = SeekToVA((ulong)offset) ? ReadNTString() : null;
+                                string forwarderString = SeekToVA(rva) ? ReadNTString() : null;
                                 Exports[o] = new DllExport(name, rva, id, forwarderString);
                             }
                         }
@@ -648,7 +648,9 @@ namespace PEInspector
                 try
                 {
                     var (hash,valid) = CheckCertificate();
-                    var res = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(CertBytes);
+                    var cms = new System.Security.Cryptography.Pkcs.SignedCms();
+                    cms.Decode(CertBytes);
+                    var res = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(cms.SignerInfos[0].Certificate.RawData);
                     if (res == null)
                         return null;
                     SigRes = new PESigCheckResult(res, hash, valid);

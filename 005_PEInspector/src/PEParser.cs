@@ -23,7 +23,7 @@ namespace PEInspector
             if (dos.IsValid)
             {
                 isMz = true;
-                if (reader.BaseStream.Seek(dos.e_lfanew, SeekOrigin.Begin) == dos.e_lfanew)
+                if ((uint)dos.e_lfanew + 4L <= reader.BaseStream.Length && reader.BaseStream.Seek(dos.e_lfanew, SeekOrigin.Begin) == dos.e_lfanew)
                 {
                     if (reader.ReadUInt32() == 0x00004550 /*PE\0\0*/)
                     {
