@@ -100,7 +100,8 @@ namespace CALRIVIO.Parsers.Windows.Context
             // forwarded. The ?. lets the callback run even when rootLog is null.
             Scanner.LogCallback += (t, s, e) => rootLog?.Log(ResolveTraceLevel(t), "scan", s, e);
             Scanner.LogLevel = scannerTrace ? TRACE_LEVEL.TRACE_INFO : TRACE_LEVEL.TRACE_NONE;
-            Scanner.ReloadBases();
+            try { Scanner.ReloadBases(); }
+            catch { Scanner.Dispose(); throw; }
         }
 
         /// <summary>Creates a specialized parser</summary>
