@@ -397,7 +397,7 @@ namespace SDKScan.Core
             using (var reg = RegisterRunningScan(new pkav_context(rscan.Ctx), rscan))
             {
                 if (reg.Err != KLAV_ERR.KAV_OK)
-                    throw new InvalidOperationException("Failed to register running scan: " + reg.Err.ToString("x8"));
+                    throw new InvalidOperationException("Failed to register running scan: " + ((uint)reg.Err).ToString("x8"));
 
                 return scan.ScanTree(action);
             }

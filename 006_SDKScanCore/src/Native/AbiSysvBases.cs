@@ -331,7 +331,7 @@ namespace SDKScan.Core.Native
             // GetDelegateForFunctionPointer cannot wrap a zero pointer, so a null vtable slot is
             // rejected here before any call is attempted.
             if(func == IntPtr.Zero)
-                throw new ArgumentNullException("failed to convert null argument to delegate", nameof(func));
+                throw new ArgumentNullException(nameof(func), "failed to convert null argument to delegate");
             T del = Marshal.GetDelegateForFunctionPointer<T>(func);
             // DynamicInvoke binds args by reflection, so their count and types must match the
             // delegate type T, or it throws. A null result from a void delegate is turned into

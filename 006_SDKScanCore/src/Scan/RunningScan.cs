@@ -401,6 +401,11 @@ public class RunningScan : SdkRunningScan
             // The name buffer stays pinned only for the duration of the native call.
             fixed(byte* pname = AbstractSdkScanner.Cstr(Args.ObjectName))
             res = Scanner.Abi.KAV_SetObjectName(Ctx, (sbyte*)pname);
+            if(res != KLAV_ERR.KAV_OK)
+            {
+                Log(TRACE_LEVEL.ERROR,"unable to set object name: "+ res.ToString("x"));
+                return res;
+            }
         }
         KLAV_Properties *props = GetIoProps(Ctx);
         PropertyAccessor? pa= (nuint) props == 0

@@ -133,7 +133,7 @@ internal unsafe class SdkLibDefault
     // returned value:
     //     the required value of property , in a case of fault function will return zero.
     //     checks KAV_GetLastError() for details.
-    [DllImport(LibName,  SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport(LibName,  SetLastError = true)]
     internal static extern int KAV_GetPropertyInt(KLAV_Properties* props, uint code);
     #endregion KAV_GetPropertyInt
 
@@ -148,8 +148,7 @@ internal unsafe class SdkLibDefault
     // note:
     //    zero value is correct too in the case a function completed successfully.
     //    So, function GetLastSdkError() should be used for additional clarification!
-    [DllImport(LibName,  SetLastError = true,
-        CallingConvention = CallingConvention.ThisCall)]
+    [DllImport(LibName,  SetLastError = true)]
     internal static extern uint KAV_GetPropertyUInt(KLAV_Properties* props, uint code);
     #endregion KAV_GetPropertyUInt
 
@@ -158,8 +157,8 @@ internal unsafe class SdkLibDefault
     /// This sets a 32-bit signed 'Integer' property by its code in the given property collection.
     /// The result is the raw int status from the native side, not a bool and not KLAV_ERR, so
     /// compare it with the success code explicitly. This import uses the platform's default calling
-    /// convention, unlike the KAV_GetPropertyInt and KAV_GetPropertyUInt imports above, which
-    /// declare ThisCall. Keep each declaration matched to how the native function is exported,
+    /// convention, like the KAV_GetPropertyInt and KAV_GetPropertyUInt imports above, which
+    /// are plain C too. Keep each declaration matched to how the native function is exported,
     /// because a calling-convention mismatch can corrupt the call on 32-bit processes. The value
     /// goes by value as a C int. Anything wider must go through KAV_SetPropertyLong or
     /// KAV_SetPropertyULong, because narrowing a long to int silently drops the high bits. For

@@ -53,14 +53,10 @@ internal class SdkLibSysvBases
 	[DllImport(LibName, CharSet = CharSet.Ansi, SetLastError = true)]
     internal static unsafe extern int KAV_SetPropertyBin(KLAV_Properties* props, uint code, IntPtr b, UInt64 psize);
 
-	/// <summary>
-	/// ThisCall passes props as the implicit this pointer, unlike the default-convention setters,
-	/// so a convention mismatch here corrupts the call.
-	/// </summary>
-	[DllImport(LibName, CharSet = CharSet.Ansi, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport(LibName, CharSet = CharSet.Ansi, SetLastError = true)]
     internal static unsafe extern int KAV_GetPropertyInt(KLAV_Properties* props, uint code);
 
-	[DllImport(LibName, CharSet = CharSet.Ansi, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport(LibName, CharSet = CharSet.Ansi, SetLastError = true)]
     internal static unsafe extern uint KAV_GetPropertyUInt(KLAV_Properties* props, uint code);
 
 	[DllImport(LibName, CharSet = CharSet.Ansi, SetLastError = true)]
