@@ -6,12 +6,12 @@ namespace SDKScan.Core;
 /// <summary>
 /// Instances passed to native code must stay referenced while the engine can invoke them.
 /// </summary>
-internal unsafe delegate KLAV_ERR HandleByteFunc(void* arg1, int arg2, sbyte* arg3);
-internal unsafe delegate KLAV_ERR HandleFindFunc(IntPtr arg1, KLAV_Engine* arg2,
-    KLAV_Properties* arg3);
+internal unsafe delegate KLAV_ERR LoggerFuncCallback(void* userArg, int level, sbyte* text);
+internal unsafe delegate KLAV_ERR PreloadFuncCallback(IntPtr userArg, KLAV_Engine* engine,
+    KLAV_Properties* props);
 
-internal unsafe delegate KLAV_ERR HandleObjFunc(void* arg1, kav_context* arg2, uint arg3,
-    KLAV_Properties* arg4);
+internal unsafe delegate KLAV_ERR ScanFuncCallback(void* userArg, kav_context* ctx, uint code,
+    KLAV_Properties* props);
 
 /// <summary>
 /// These are bit flags, so INFO | DEBUG gives 3.

@@ -14,7 +14,7 @@ namespace SDKScan.Core
         {
             if (session == null)
                 return;
-            Abi.KAV_SetLogger(session, CreateCallback(new HandleByteFunc(NativeLoggerCallback)).ToPointer(), null);
+            Abi.KAV_SetLogger(session, CreateCallback(new LoggerFuncCallback(NativeLoggerCallback)).ToPointer(), null);
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace SDKScan.Core
                 return err;
             sdkSession = session;
 
-            err = Abi.KAV_SetCallbackHandler(sdkSession, CreateCallback(new HandleObjFunc(ScanCallback)).ToPointer(), null);
+            err = Abi.KAV_SetCallbackHandler(sdkSession, CreateCallback(new ScanFuncCallback(ScanCallback)).ToPointer(), null);
             if (err != KLAV_ERR.KAV_OK)
                 return err;
 

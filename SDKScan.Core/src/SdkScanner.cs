@@ -496,7 +496,7 @@ namespace SDKScan.Core
         {
             // The callback delegate is rooted in Callbacks by CreateCallback, so the native
             // pointer stays valid after this call.
-            return Abi.KAV_SetEnginePreLoadCallback(sdkSession, CreateCallback(new HandleFindFunc(PreloadCallbackInternal)).ToPointer(), (IntPtr)(int)(flags));
+            return Abi.KAV_SetEnginePreLoadCallback(sdkSession, CreateCallback(new PreloadFuncCallback(PreloadCallbackInternal)).ToPointer(), (IntPtr)(int)(flags));
         }
 
         protected unsafe KLAV_ERR SetDebugApi(KlavInterface debugApi)
