@@ -16,7 +16,7 @@ public class PEInspectorTests
     static VIFixedBlock VersionOf(PEFile pe)
     {
         var leaf = pe.Resources.Entries.First(x => x.NameResolved == "Version").Directory.Leafs.First();
-        using var buffer = pe.GetBuffer(pe.RVAToFileOffset(leaf.OffsetToData), leaf.Size1);
+        using var buffer = pe.GetBuffer(pe.RVAToFileOffset(leaf.OffsetToData), leaf.Size);
         return VIItem.ParseFixedBlock(buffer);
     }
 

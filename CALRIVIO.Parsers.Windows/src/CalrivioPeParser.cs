@@ -106,7 +106,7 @@ namespace CALRIVIO.Parsers.Windows
                     // before reading; any parse failure is logged and only leaves the version info
                     // null.
                     long offset = pe.RVAToFileOffset(versionBlock.OffsetToData);
-                    using (var buffer = pe.GetBuffer(offset, versionBlock.Size1))
+                    using (var buffer = pe.GetBuffer(offset, versionBlock.Size))
                     {
                         fix = buffer != null ? VIItem.ParseFixedBlock(buffer) : null;
                     }
@@ -206,7 +206,7 @@ namespace CALRIVIO.Parsers.Windows
 
         public override KRawData LoadFromStream(Stream s, bool leaveOpen, CancellationToken token)
         {
-            KPERawData out1 = null;
+            KPERawData result = null;
             Log.Info(Tag, "Loading PE");
             using (var parser = new PEInspector.PEParser())
             using (var  file = parser.LoadFromStream(s,leaveOpen))
@@ -216,14 +216,14 @@ namespace CALRIVIO.Parsers.Windows
                     Log.Info(Tag, "PE file, loaded, checking cert");
                     var sig = peFile.Sig;
                     Log.Info(Tag, "Sig checked (" + (sig?.IsValid.ToString() ?? "none") + ")");
-                    out1 = PERawData(peFile);
+                    result = PERawData(peFile);
                 }
                 else
                     Log.Info(Tag,"MZ file, skip");
             // Cancellation is checked only after parsing finishes, so a cancelled token still
             // discards a completed result.
             token.ThrowIfCancellationRequested();
-            return out1;
+            return result;
         }
 
         private byte[] GetSha1(byte[] data)

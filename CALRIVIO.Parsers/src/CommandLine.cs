@@ -6,12 +6,12 @@ using System.Linq;
 namespace CALRIVIO.Parsers.Context
 {
     /// <summary>The options of a command, as the handler reads them.</summary>
-    public class H<T>
+    public class HandlerArgs<T>
     {
         private readonly InvocationContext Context;
         public readonly T Opts;
 
-        public H(InvocationContext context, T opts)
+        public HandlerArgs(InvocationContext context, T opts)
         {
             Context = context;
             Opts = opts;
@@ -31,9 +31,9 @@ namespace CALRIVIO.Parsers.Context
         }
 
         /// <summary>Sets the handler; what it returns is the exit code.</summary>
-        public static RootCommand SetHandlerDict<T>(this RootCommand command, Func<H<T>, int> handler, T opts)
+        public static RootCommand SetHandlerDict<T>(this RootCommand command, Func<HandlerArgs<T>, int> handler, T opts)
         {
-            command.SetHandler(context => { context.ExitCode = handler(new H<T>(context, opts)); });
+            command.SetHandler(context => { context.ExitCode = handler(new HandlerArgs<T>(context, opts)); });
             return command;
         }
     }

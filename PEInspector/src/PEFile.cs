@@ -334,7 +334,7 @@ namespace PEInspector
                     int step = Is64 ? 8 : 4;
                     int maxEntries = (int)(mod.Section.VirtualAddress + mod.Section.VirtualSize - mod.DllTableAddr) / step;
 
-                    var mods2 = new List<(int idx, ulong ord, PESection sect, ulong addr)>(); // ord - ordinal | addr
+                    var thunks = new List<(int idx, ulong ord, PESection sect, ulong addr)>(); // ord - ordinal | addr
                     using (var buff = GetBuffer(dllTblOffset, maxEntries * step))
                     using (var reader = new BinaryReader(buff))
                     {
@@ -344,25 +344,25 @@ namespace PEInspector
                             if (value == 0)
                                 break;
 
-                            var entry = (i, 0ul, (PESection)null, 0ul);
+                            (int idx, ulong ord, PESection sect, ulong addr) entry = (i, 0, null, 0);
                             if ((value & ordFlag) != 0)
                             {
-                                entry.Item2 = value & ordMask;
+                                entry.ord = value & ordMask;
                             }
                             else
                             {
                                 var nameSect = SectionByRVA(value);
                                 if (nameSect == null)
                                     continue;
-                                entry.Item3 = nameSect;
-                                entry.Item4 = value;
+                                entry.sect = nameSect;
+                                entry.addr = value;
                             }
-                            mods2.Add(entry);
+                            thunks.Add(entry);
                         }
                     }
 
                     var items = new List<Structs.DllImportEntry>();
-                    foreach (var item in mods2)
+                    foreach (var item in thunks)
                     {
                         if (item.sect == null)
                         {
@@ -396,11 +396,11 @@ namespace PEInspector
             if (sect == null)
                 return false;
 
-            long handle = sect.RVAToFileOffset(rva);
-            if (handle < 0)
+            long offset = sect.RVAToFileOffset(rva);
+            if (offset < 0)
                 return false;
 
-            if (Reader.BaseStream.Seek(handle, SeekOrigin.Begin) != handle)
+            if (Reader.BaseStream.Seek(offset, SeekOrigin.Begin) != offset)
                 return false;
 
             return true;
@@ -613,7 +613,7 @@ namespace PEInspector
             return offset;
         }
 
-        private bool VerifySignarute()
+        private bool VerifySignature()
         {
             var vf = new System.Security.Cryptography.Pkcs.SignedCms();
             vf.Decode(CertBytes);
@@ -634,7 +634,7 @@ namespace PEInspector
             byte[] signedHash = GetSignedHash(ci);
             if (!VerifyHash(signedHash))
                 return (signedHash, false);
-            if (!VerifySignarute())
+            if (!VerifySignature())
                 return (signedHash, false);
             return (signedHash, true);
         }

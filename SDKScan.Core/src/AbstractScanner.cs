@@ -115,7 +115,7 @@ public abstract class AbstractScanner : IDisposable
 	/// Polls the set of scanning threads until it is empty, throwing if called from a thread that
 	/// is itself scanning, since that would wait for itself forever.
 	/// </summary>
-	void InterlocedWaitForScanners(CancellationToken token)
+	void InterlockedWaitForScanners(CancellationToken token)
 	{
 		//wait for scanners until they are removed from the set
 		WaitHandle[]? waitHandles = null;
@@ -154,7 +154,7 @@ public abstract class AbstractScanner : IDisposable
 	protected void WaitAndUnloadBases(CancellationToken token)
 	{
 		//wait
-		InterlocedWaitForScanners(token);
+		InterlockedWaitForScanners(token);
 		//destory (modify load count, etc)
 		if(!IsLoadedInternal)
 			return;

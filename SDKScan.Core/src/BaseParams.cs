@@ -65,17 +65,17 @@ public class BaseParams
 			}
 			// An ELF magic number marks SysV bases; anything else, including a file shorter than
 			// four bytes whose buffer stays zeroed, counts as Ms.
-			bool isKdl = buf[0] == 0x7f && buf[1] == 'E' && buf[2] == 'L' && buf[3] == 'F';
+			bool isElf = buf[0] == 0x7f && buf[1] == 'E' && buf[2] == 'L' && buf[3] == 'F';
 			if(RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
 			{
-				if(isKdl)//bases for linux, Application runs on windows
+				if(isElf)//bases for linux, Application runs on windows
 					return new CallAbi(Platform.Windows, TargetAbi.SysV);
 				else
 					return new CallAbi(Platform.Windows, TargetAbi.Ms);
 			}
 			else if(RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
 			{
-				if(isKdl)
+				if(isElf)
 					return new CallAbi(Platform.Linux, TargetAbi.SysV);
 				else
 					return new CallAbi(Platform.Linux, TargetAbi.Ms);

@@ -73,8 +73,8 @@ public class KPELocalizedVersionInfo : KRawData
         var trans = GetTranslation(loc);
         // A missing code, or one not in the table, is shown under the "unknown language" label
         // instead of a number.
-        var name = LanguageCode.HasValue && trans.TryGetValue(LanguageCode.Value, out var @out)
-            ? @out
+        var name = LanguageCode.HasValue && trans.TryGetValue(LanguageCode.Value, out var languageName)
+            ? languageName
             : loc.LangUnknown;
 
         var style = new HashSet<ListStyle>

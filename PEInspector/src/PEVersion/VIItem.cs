@@ -33,8 +33,8 @@ namespace PEInspector.PEVersion
         {
             // Wraps the bytes from the current position to the end; Length and Position require a
             // seekable stream.
-            using var srt = new BarrierStream(sm, sm.Length - sm.Position);
-            return VIBlock.ParseBlock(srt);
+            using var window = new BarrierStream(sm, sm.Length - sm.Position);
+            return VIBlock.ParseBlock(window);
         }
 
         public static VIFixedBlock ParseFixedBlock(Stream sm)

@@ -12,7 +12,7 @@ namespace PEInspector.Structs
     public class ResourceData
     {
         public uint OffsetToData;
-        public uint Size1;
+        public uint Size;
         public uint CodePage;
         public uint Reserved;
     }

@@ -80,7 +80,7 @@ public class RunningScan : SdkRunningScan
         var props = par.props;
         var ctx = pctx.ctx;
         var ret = KLAV_ERR.KAV_OK;
-        var pobj = Scanner.GetKlavContext(ctx);
+        var klavCtx = Scanner.GetKlavContext(ctx);
         switch(cbCode)
         {
             case KAV_CB_CODE.INFO_EVENT:
@@ -91,7 +91,7 @@ public class RunningScan : SdkRunningScan
                 var text = Scanner.GetPropertyStr(props, KLAV_PROPS.INFO_TEXT);
                 if(IfLog(TRACE_LEVEL.INFO))
                     Log(TRACE_LEVEL.INFO,"info "+string.Join(" ", new string[]{category,type, value }));
-                var parentNode = GetNode(pobj)
+                var parentNode = GetNode(klavCtx)
                 ?? throw new NullReferenceException("Could not get reference node for ctx");
                 node = new Tree.InfoNode(parentNode);
                 parentNode.AddChild(node);
@@ -114,10 +114,9 @@ public class RunningScan : SdkRunningScan
             case KAV_CB_CODE.OBJECT_BEGIN:
             {   
                     var path = Scanner.GetPropertyStr(props, KLAV_PROPS.OBJECT_PATH);
-                    var poc = Scanner.GetPropertyPtr(props, KLAV_PROPS.PARENT_CONTEXT);
+                    var parentCtx = (KLAV_Context*) Scanner.GetPropertyPtr(props, KLAV_PROPS.PARENT_CONTEXT);
                     if(IfLog(TRACE_LEVEL.INFO))
                         Log(TRACE_LEVEL.INFO, "["+path+"] begin");
-                    var pc = (KLAV_Context*) poc;
                     var sizeErr = Scanner.GetObjectSize(ctx, out ulong size);
                     // A size failure is only logged. The node is still created and given a size
                     // attribute.
@@ -127,12 +126,12 @@ public class RunningScan : SdkRunningScan
                     // The parent comes from PARENT_CONTEXT, but the new node is linked to this
                     // object's own context. Later detections and archives on that context then
                     // attach beneath it.
-                    var refNode = GetNode(pc)
+                    var refNode = GetNode(parentCtx)
                     ?? throw new NullReferenceException("Could not get reference node for ctx");
                     node = new Tree.ObjectNode(refNode);
                     // Link before NodeAdded so the node can already be found from its context when
                     // observers run.
-                    LinkCtx(node, pobj);
+                    LinkCtx(node, klavCtx);
                     refNode.AddChild(node);
                     node.AddAttr("name", path);
                     node.AddAttr("size", (long)size);
@@ -151,7 +150,7 @@ public class RunningScan : SdkRunningScan
                     Log(TRACE_LEVEL.INFO,"["+Scanner.GetPropertyStr(props, KLAV_PROPS.OBJECT_PATH)+"] done");
                 // Pops only the top node of this context. Pops must pair with the LinkCtx pushes
                 // in OBJECT_BEGIN and ARCHIVE_FOUND or later nodes attach to the wrong parent.
-                UnlinkCtx(pobj);
+                UnlinkCtx(klavCtx);
             break;
             case KAV_CB_CODE.OBJECT_DETECT:
             {
@@ -186,7 +185,7 @@ public class RunningScan : SdkRunningScan
                     Log(TRACE_LEVEL.INFO,$"[{path}] {level}: {name}");
 
                 var record_id = Scanner.GetPropertyInt(props, KLAV_PROPS.VERDICT_RECORD_ID);
-                var refNode = GetNode(pobj)
+                var refNode = GetNode(klavCtx)
                 ?? throw new NullReferenceException("Could not get reference node for ctx");
                 node = new Tree.DetectNode(refNode);
                 refNode.AddChild(node);
@@ -250,13 +249,13 @@ public class RunningScan : SdkRunningScan
             case KAV_CB_CODE.ARCHIVE_FOUND:
                 if(IfLog(TRACE_LEVEL.INFO))
                     Log(TRACE_LEVEL.INFO,"["+Scanner.GetPropertyStr(props, KLAV_PROPS.OBJECT_PATH)+"] archive: "+Scanner.GetPropertyStr(props, KLAV_PROPS.TRANSFORMER_NAME));
-                {   var refNode = GetNode(pobj)
+                {   var refNode = GetNode(klavCtx)
                             ?? throw new NullReferenceException("Could not get reference node for ctx");
                     node = new Tree.ArchiveNode(refNode);
                     // Pushed on the same context above the object node, so members whose parent
                     // context is this one nest under the archive. OBJECT_ARCHIVE_DONE pops it
                     // again.
-                    LinkCtx(node, pobj);
+                    LinkCtx(node, klavCtx);
                     refNode.AddChild(node);
                     var transformer_name = Scanner.GetPropertyStr(props, KLAV_PROPS.TRANSFORMER_NAME);
                     if(transformer_name != null && transformer_name != "")
@@ -276,7 +275,7 @@ public class RunningScan : SdkRunningScan
             
                 if(IfLog(TRACE_LEVEL.INFO))
                     Log(TRACE_LEVEL.INFO,"["+Scanner.GetObjectName(ctx)+"] archive done");
-                UnlinkCtx(pobj);
+                UnlinkCtx(klavCtx);
             break;
             case KAV_CB_CODE.OBJECT_CURED:
                 if(IfLog(TRACE_LEVEL.INFO))
@@ -296,11 +295,11 @@ public class RunningScan : SdkRunningScan
             case KAV_CB_CODE.GET_ENV_VAR:
                 {
                     var name= Scanner.GetPropertyStr(props, KLAV_PROPS.VAR_NAME);
-                    name = Scanner.GetEnvVar(name!);
+                    var value = Scanner.GetEnvVar(name!);
                     // The variable value is written only when a value was found. Otherwise the
                     // property is left untouched.
-                    if(name is not null)
-                        Scanner.SetPropertyStr(props, KLAV_PROPS.VAR_VALUE,name);
+                    if(value is not null)
+                        Scanner.SetPropertyStr(props, KLAV_PROPS.VAR_VALUE,value);
                 }
             break;
             case KAV_CB_CODE.CHILD_CONTEXT_CREATE:

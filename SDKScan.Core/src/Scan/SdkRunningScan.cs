@@ -20,8 +20,7 @@ public abstract class SdkRunningScan : AbstractRunningScan
     public abstract ScanNode GetNode(nint ctx);
     public unsafe ScanNode GetNode(PKLAV_Context ctx)
     {
-        var pobj = GetNode((nint)ctx.ctx);
-        return pobj;
+        return GetNode((nint)ctx.ctx);
     }
     /// <summary>
     /// The kav context is converted to its KLAV context first, because nodes are keyed by KLAV
@@ -29,8 +28,7 @@ public abstract class SdkRunningScan : AbstractRunningScan
     /// </summary>
     public unsafe ScanNode? GetNode(pkav_context ctx)
     {
-        var pobj = GetNode((nint)Scanner.GetKlavContext(ctx.ctx));
-        return pobj;
+        return GetNode((nint)Scanner.GetKlavContext(ctx.ctx));
     }
 }
 }
