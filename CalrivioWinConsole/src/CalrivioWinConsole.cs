@@ -95,7 +95,7 @@ public class CalrivioWinConsole : CalrivioConsole
                     throw new NotImplementedException($"Spec version '{specVer}' not supported");
                 
                 var finalBasesPath = ParseBasesJson(basesPath, "OPSBL");
-                log.Info(nameof(RunMain), $"Initializing with {"OPSBL"} bases at '{finalBasesPath}'");
+                log.Info(nameof(RunMain), $"Initializing with OPSBL bases at '{finalBasesPath}'");
                 var bases = new BaseSpecification(finalBasesPath, "kavbase-kdb.mft", "kavbase.kdl");
                 
                 // DDPS mode takes priority over the socket, so passing both --ddps and a socket

@@ -457,10 +457,10 @@ namespace SDKScan.Core
         {
             int t = props.GetPropertyInt(KLAV_PROPS.ENGINE_DEBUG_FLAGS);
             if ((flags & PreloadFlags.INFO) != 0)
-                t |= (int)(1 << 11);
+                t |= RunningScan.KLAV_DEBUG_F_VHS_STATS;
 
             if ((flags & PreloadFlags.DEBUG) != 0)
-                t |= (int)(1 << 4);
+                t |= RunningScan.KLAV_DEBUG_F_EVT_SCAN;
 
             props.SetPropertyInt(KLAV_PROPS.ENGINE_DEBUG_FLAGS, t);
         }

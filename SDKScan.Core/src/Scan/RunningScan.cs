@@ -14,8 +14,8 @@ public class RunningScan : SdkRunningScan
     private const int KLAV_CONTEXT_SLOT_DEBUG_FLAGS   = 50;
     private const int KLAV_CONTEXT_OBJECT_PATH        = 50;
 
-    private const int KLAV_DEBUG_F_VHS_STATS        = 0x00000800;
-    private const int KLAV_DEBUG_F_EVT_SCAN         = 0x00000010;
+    internal const int KLAV_DEBUG_F_VHS_STATS       = 0x00000800;
+    internal const int KLAV_DEBUG_F_EVT_SCAN        = 0x00000010;
 	
     private const uint KAV_SCAN_ALL               = 2;
     /// <summary>
@@ -24,7 +24,7 @@ public class RunningScan : SdkRunningScan
     private const uint KAV_DETECT_ALL             = (1+2+4+8+16+32+64+128);
     private const uint KAV_OBJECT_ALL             = (1+2+4+8+16+32+64+128);
     private const uint KAV_PACKER_ALL             = (1+2+4+8+16+32+64+128);
-    private const KAV_CB_CODE KAV_CB_IGNORED      = (KAV_CB_CODE)308;
+    private const KAV_CB_CODE KAV_CB_IGNORED      = (KAV_CB_CODE)KAV_DBG_CODE.DEBUG_EVENT;
     public readonly ScanArgs Args;
     private bool disposedValue;
     private unsafe kav_context *ScanCtx;
