@@ -24,9 +24,9 @@ namespace CALRIVIO.Parsers.Windows
     {
         private const string Tag = "CalrivioPackedParser";
 
-        private CALRIVIO.Parsers.Windows.Context.PackedFileContext Ctx { get; }
+        private PackedFileContext Ctx { get; }
 
-        public CalrivioPackedParser(CALRIVIO.Parsers.Windows.Context.PackedFileContext ctx,ICalrivioLogger log) : base(log)
+        public CalrivioPackedParser(PackedFileContext ctx,ICalrivioLogger log) : base(log)
         {
             Ctx = ctx;
         }
@@ -62,7 +62,6 @@ namespace CALRIVIO.Parsers.Windows
                         .Distinct()
                         .Select(x => TranslatePackerName(x))
                         .Where(x=>x!=null)
-                        .Select(x=>x)
                         .Distinct()
                         .ToList()
                 );

@@ -134,7 +134,7 @@ namespace CALRIVIO.Parsers.Windows
 
         private KPESummary PESummary(PEInspector.PEFile pe)
         {
-            return new KPESummary(pe.Machine.ToString(), pe.Is64, pe.TimeDateStampDate, (long?)pe.EntryPoint, (int?)pe.SectionsCount, (long?)pe.SizeOfCode, PECharacteristics(pe),
+            return new KPESummary(pe.Machine.ToString(), pe.Is64, pe.TimeDateStampDate, pe.EntryPoint, pe.SectionsCount, pe.SizeOfCode, PECharacteristics(pe),
                 pe.LinkerVersion.ToString(), pe.OsVersion.ToString(),pe.ImageVersion.ToString(),pe.Subsystem.ToString(),pe.FileSize);
         }
 
@@ -148,14 +148,14 @@ namespace CALRIVIO.Parsers.Windows
 
         private IEnumerable<KPESection> PESections(PEInspector.PEFile pe)
         {
-            return pe.Sections.Select(x => new KPESection(x.Name, (ulong?)x.PointerToRawData, (ulong?)x.SizeOfRawData, (ulong?)x.VirtualAddress,
-                (ulong?)x.VirtualSize, SectionMemFlags(x.Characteristics).ToArray(),
+            return pe.Sections.Select(x => new KPESection(x.Name, x.PointerToRawData, x.SizeOfRawData, x.VirtualAddress,
+                x.VirtualSize, SectionMemFlags(x.Characteristics).ToArray(),
                 SectionEntropy(x)));
         }
 
         private IEnumerable<KPEExport> PEExports(PEInspector.PEFile pe)
         {
-            return pe.DllExports.Where(x => x!=null).Select(x => new KPEExport(x.Name, (ulong?)x.Ordinal, (ulong?)x.Address));
+            return pe.DllExports.Where(x => x!=null).Select(x => new KPEExport(x.Name, x.Ordinal, x.Address));
         }
 
         private IEnumerable<KPEImport> DllImports(DllImports dll)

@@ -24,6 +24,6 @@ namespace PEInspector
             LoadSuccess = true;
         }
 
-        public override string ToString() => $"MZ file";
+        public override string ToString() => "MZ file";
     }
 }

@@ -48,9 +48,9 @@ namespace PEInspector
         public ulong ImageBase => OptHeader.ImageBase;
         public uint SizeOfCode => OptHeader.SizeOfCode;
 
-        public Version ImageVersion => new Version((int)OptHeader.MajorImageVersion, (int)OptHeader.MinorImageVersion);
-        public Version LinkerVersion => new Version((int)OptHeader.MajorLinkerVersion, (int)OptHeader.MinorLinkerVersion);
-        public Version OsVersion => new Version((int)OptHeader.MajorOperatingSystemVersion, (int)OptHeader.MinorOperatingSystemVersion);
+        public Version ImageVersion => new Version(OptHeader.MajorImageVersion, OptHeader.MinorImageVersion);
+        public Version LinkerVersion => new Version(OptHeader.MajorLinkerVersion, OptHeader.MinorLinkerVersion);
+        public Version OsVersion => new Version(OptHeader.MajorOperatingSystemVersion, OptHeader.MinorOperatingSystemVersion);
         public SubSystemType Subsystem => OptHeader.Subsystem;
 
         public PESection SectionByRVA(ulong rva)
@@ -491,8 +491,7 @@ namespace PEInspector
         {
             using (var stream = new Org.BouncyCastle.Asn1.Asn1InputStream(new MemoryStream(data, false), data.Length))
             {
-                var x = stream.ReadObject();
-                return x;
+                return stream.ReadObject();
             }
         }
 
@@ -550,7 +549,7 @@ namespace PEInspector
             // PE file and subtracting the delta between default image-base and load address to the given entry.
             // Simplified logic: we just ignore them.
 
-            long offset = Convert.ToInt64(OptionalHeaderStart) + 64;  // ChkSum offset.
+            long offset = OptionalHeaderStart + 64;  // ChkSum offset.
             byte[] pe = Reader.ReadBytes((int)offset);
             hash.TransformBlock(pe, 0, (int)offset, null, 0);
 
@@ -558,7 +557,7 @@ namespace PEInspector
             // always skipping over the ChkSum and CertTable dir.
 
             offset += 4;    // Skip past ChkSum.
-            int skipBytes = Convert.ToInt32(this.CertificateDirStart) - (int)offset;
+            int skipBytes = Convert.ToInt32(CertificateDirStart) - (int)offset;
             if (Reader.BaseStream.Seek(offset, SeekOrigin.Begin) != offset)
                 throw new IOException();
             pe = Reader.ReadBytes(skipBytes);
@@ -577,7 +576,7 @@ namespace PEInspector
             // Hash the data between the end of the headers and the certificate table.
             if (CertBytes != null)
             {
-                long longGap = Convert.ToInt64(OptHeader.CertificateTable.VirtualAddress) - offset;
+                long longGap = OptHeader.CertificateTable.VirtualAddress - offset;
                 offset = HashBlock(hash, offset, longGap);
                 offset += Convert.ToInt32(OptHeader.CertificateTable.Size); //skip certificate table
             }

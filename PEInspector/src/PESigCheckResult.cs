@@ -22,8 +22,6 @@ namespace PEInspector
         public PESigCheckResult(X509Certificate x509, byte[] hash, bool valid)
         {
             this.Cert = x509;
-            this.IssuerDNCache = null;
-            this.SubjectDNCache = null;
             this.IsValid = valid;
         }
 

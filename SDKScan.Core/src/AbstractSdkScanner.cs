@@ -45,7 +45,7 @@ public abstract class AbstractSdkScanner : AbstractScanner
 	public unsafe KLAV_ERR GetObjectSize(kav_context* kavCtx, out ulong size)
 	{
 		ulong size2 = 0;
-		var res = (KLAV_ERR) Abi.KAV_GetObjectSize((void*) kavCtx, &size2);
+		var res = (KLAV_ERR) Abi.KAV_GetObjectSize(kavCtx, &size2);
 		size = size2;
 		return res;
 	}
@@ -98,7 +98,7 @@ public abstract class AbstractSdkScanner : AbstractScanner
 		// The array stays pinned only for the duration of the native call.
 		fixed(byte* ptr = data)
 		{
-			return Abi.KAV_SetPropertyBin(param, (uint)code, new IntPtr((void*) ptr), (ulong) data.Length);
+			return Abi.KAV_SetPropertyBin(param, (uint)code, new IntPtr(ptr), (ulong) data.Length);
 		}
 	}
 	
@@ -110,7 +110,7 @@ public abstract class AbstractSdkScanner : AbstractScanner
 	{
 		fixed(byte* ptr = Cstr(str))
 		{
-			return Abi.KAV_SetPropertyStr(param, (uint)code, new IntPtr((void*) ptr));
+			return Abi.KAV_SetPropertyStr(param, (uint)code, new IntPtr(ptr));
 		}
 	}
 

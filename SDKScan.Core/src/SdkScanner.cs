@@ -127,11 +127,7 @@ namespace SDKScan.Core
 
             // The stored data is a function pointer made by CreateCallback from a getter delegate;
             // calling it returns the scan captured at registration.
-            var scan = Marshal.GetDelegateForFunctionPointer<RunningScanRegistration.DGetRunningScan>(new IntPtr(cbPut))();
-            if (scan == null)
-                return null;
-
-            return scan;
+            return Marshal.GetDelegateForFunctionPointer<RunningScanRegistration.DGetRunningScan>(new IntPtr(cbPut))();
         }
 
         /// <summary>
@@ -252,7 +248,7 @@ namespace SDKScan.Core
         }
 
         private KavBaseInfo GetBaseInfo()
-            => WithScanEntryLocked(() => new KavBaseInfo(this as AbstractSdkScanner));
+            => WithScanEntryLocked(() => new KavBaseInfo(this));
 
         public unsafe override kav_context* GetKavContext(KLAV_Context* ctx)
             => Abi.KAV_GetContext(sdkSession, ctx);
@@ -634,8 +630,7 @@ namespace SDKScan.Core
             {
                 foreach (var v in Callbacks.Values)
                 {
-                    var handle = v.Item1;
-                    handle.Free();
+                    v.Item1.Free();
                 }
 
                 Callbacks.Clear();

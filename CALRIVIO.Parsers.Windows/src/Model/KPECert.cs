@@ -61,7 +61,7 @@ namespace CALRIVIO.Parsers.Windows.Model
                 Style = new HashSet<ListStyle>() { ListStyle.Compact}
             };
             list.Content = new List<KUIVal>() {
-                new KUITuple(loc.CertDistName, (KUIPrimitive)(object)(KUIVal)CleanupString(name))
+                new KUITuple(loc.CertDistName, (KUIPrimitive)CleanupString(name))
             };
             return list;
         }

@@ -130,7 +130,7 @@ public partial class KPERawData : KRawData
                 ItemsToShow = 25,
                 Content =
                 [
-                    ..Imports.Select(x => x.ToUI(ll)).Where(x => x != null).Select(x => x)
+                    ..Imports.Select(x => x.ToUI(ll)).Where(x => x != null)
                 ]
             }.WithNavKey();
         }
@@ -164,7 +164,7 @@ public partial class KPERawData : KRawData
             }
             .Where(x => x != null);
 
-        list.Content = [..el.Select(x => x)];
+        list.Content = [..el];
         // WithNavKey is applied to the outer list as to each block, so the summary and every block
         // can be reached through navigation.
         return list.WithNavKey();

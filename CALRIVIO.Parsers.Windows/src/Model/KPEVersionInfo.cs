@@ -52,7 +52,7 @@ public class KPEVersionInfo : KRawData
         Style = [ListStyle.Dictionary],
         Content = new List<KUIVal>
         {
-            (KUIVal) new KUIKeyValue
+            new KUIKeyValue
             {
                 // A null value still produces a row with its localized key, and the OS names
                 // become one tuple.
@@ -70,8 +70,7 @@ public class KPEVersionInfo : KRawData
         }.Concat(
             LocalizedInfo==null? [] : 
             LocalizedInfo.Select((x, i) => x.ToUI(ll, i!=0)).
-            Where(x => x != null).
-            Select(x => x)
+            Where(x => x != null)
         ).ToList()
     }.WithNavKey();
 

@@ -80,8 +80,7 @@ namespace SDKScan.Core.Native
                     var deleg = Marshal.GetDelegateForFunctionPointer<T>(func);
                     // DynamicInvoke matches args to T's parameters by reflection; any mismatch in
                     // count or type fails at run time.
-                    var res = deleg.DynamicInvoke(args);
-                    return res;
+                    return deleg.DynamicInvoke(args);
                 }
                 case VtableInteraction.Bases:
                 default:

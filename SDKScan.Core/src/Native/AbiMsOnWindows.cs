@@ -57,8 +57,7 @@ namespace SDKScan.Core.Native
             if (func == IntPtr.Zero) throw new ArgumentNullException("func", "failed to convert null argument to delegate");
 
             var deleg = Marshal.GetDelegateForFunctionPointer<T>(func);
-            var res = deleg.DynamicInvoke(args);
-            return res;
+            return deleg.DynamicInvoke(args);
         }
     }
 }

@@ -52,7 +52,7 @@ public class RunningScan : SdkRunningScan
     /// </summary>
     private bool IfLog(TRACE_LEVEL level)
     {
-        return (int)level >= (int)Scanner.LogLevel;
+        return level >= Scanner.LogLevel;
     }
     private void Log(TRACE_LEVEL level, string text)
     {
@@ -156,10 +156,9 @@ public class RunningScan : SdkRunningScan
             {
                 var confidence =  Scanner.GetPropertyInt(props, KLAV_PROPS.VERDICT_CONFIDENCE);
                 string level ;
-                var cnf = (Confidence) confidence;
                 // Maps verdict confidence to a text level. SURE and HEURISTIC both count as
                 // "detected", and an unlisted value leaves the level empty.
-                switch(cnf)
+                switch((Confidence) confidence)
                 {
                     case Confidence.PARTIAL:
                         level = "warning";
@@ -195,7 +194,7 @@ public class RunningScan : SdkRunningScan
 
                 // A record id of 0 is treated as absent and gets no attribute.
                 if(record_id != 0)
-                    node.AddAttr("record_id",(long)record_id);
+                    node.AddAttr("record_id",record_id);
 
                 name = Scanner.GetPropertyStr(props, KLAV_PROPS.VERDICT_ENGINE_NAME);
                 if(!String.IsNullOrEmpty(name))
@@ -203,7 +202,7 @@ public class RunningScan : SdkRunningScan
                 var severity = Scanner.GetPropertyInt(props, KLAV_PROPS.VERDICT_DETECT_SEVERITY);
                 // Negative severity means none was reported, so no attribute is added.
                 if(severity >= 0)
-                    node.AddAttr("severity", (long) severity);
+                    node.AddAttr("severity", severity);
                 NodeAdded(node);
             }
             break;
@@ -263,7 +262,6 @@ public class RunningScan : SdkRunningScan
                         node.AddAttr("packer_name", transformer_name);
                     }
                     NodeAdded(node);
-                    refNode = node;
 
                 }
             break;
@@ -385,10 +383,6 @@ public class RunningScan : SdkRunningScan
         
         KLAV_ERR res = KLAV_ERR.KAV_OK;
         pkav_context pctx = new pkav_context(Ctx);
-        if(res != KLAV_ERR.KAV_OK){
-            Log(TRACE_LEVEL.ERROR,"unable to bind scan context: "+ res.ToString("x"));
-            return res;
-        }
         res = Args.PrepareScan(pctx);
         if(res != KLAV_ERR.KAV_OK)
         {
@@ -407,7 +401,7 @@ public class RunningScan : SdkRunningScan
             }
         }
         KLAV_Properties *props = GetIoProps(Ctx);
-        PropertyAccessor? pa= (nuint) props == 0
+        PropertyAccessor? pa= props == null
         ? null: new PropertyAccessor(Scanner, props);
         
         res = ConfigProps(pctx,pa!);
