@@ -10,12 +10,5 @@ namespace SDKScan.Core.SdkTypes;
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
 public unsafe struct KLAV_Context
 {
-    public u slot;
-
-    [UnsafeValueType]
-    [StructLayout(LayoutKind.Sequential, Size = sizeof(ulong) * 4096)]
-    public struct u
-    {
-        public ulong FixedElementField;
-    }
+    public fixed ulong slot[4096];
 }
