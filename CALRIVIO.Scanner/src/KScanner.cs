@@ -44,13 +44,13 @@ namespace CALRIVIO.Scanner
         {
             // Scans the entry assembly's folder and all subfolders; any kavsdk or libkavsdk file
             // ending in .dll or .so aborts startup.
-            var sdkFiles = EnumerateFilesRecursive(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location))
+            var sdkFileCount = EnumerateFilesRecursive(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location))
                 .Select(x => Path.GetFileName(x))
                 .Where(x => x.StartsWith("kavsdk") || x.StartsWith("libkavsdk"))
                 .Where(x => (x.EndsWith(".dll") || x.EndsWith(".so")))
                 .Count();
 
-            if (sdkFiles > 0)
+            if (sdkFileCount > 0)
             {
                 throw new FileLoadException("Found deployed kavsdk, this is unacceptable");
             }

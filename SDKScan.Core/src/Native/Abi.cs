@@ -98,7 +98,7 @@ public abstract class Abi : IDisposable
 
 
     /// <summary>
-    /// Writes the version into storage the caller provides and returns KLAV_ERR.OK on success.
+    /// Writes the version into storage the caller provides and returns KLAV_ERR.KAV_OK on success.
     /// GetVersion relies on that status to decide whether the written value can be used.
     /// </summary>
     public abstract unsafe KLAV_ERR KAV_GetVersion(KAV_version_t* version);
